@@ -10,6 +10,10 @@ class UfForm : Form {
 	readonly FlowButton start = new FlowButton { Text = "Starta", Primary = true };
 	readonly FlowButton stop = new FlowButton { Text = "Stoppa", Enabled = false };
 	readonly PaperView paper = new PaperView { DocName = "Utkast" };
+	readonly ContextMenuStrip speedMenu = new ContextMenuStrip();
+	readonly Timer run = new Timer();
+	string runText = "";
+	int interval = 200;
 
 	public UfForm() {
 		Text = "TypeFlow";
@@ -21,7 +25,19 @@ class UfForm : Form {
 		host.Box.Cue = "Skriv eller klistra in texten som ska skrivas…";
 		host.Box.TextChanged += delegate { TextChangedInBox(); };
 		speed.Value = "60 ord/min";
+		foreach (int wpm in new int[] { 30, 60, 120 }) {
+			int w = wpm;
+			speedMenu.Items.Add(w + " ord/min", null, delegate { SetSpeed(w); });
+		}
+		speed.Click += delegate { if (!speed.Locked) speedMenu.Show(speed, new Point(0, speed.Height)); };
 		start.Enabled = false;
+		start.Click += delegate { StartRun(); };
+		stop.Click += delegate {
+			SetRunning(false);
+			paper.Countdown = 0;
+			paper.Mode = PaperView.PaperMode.Idle;
+		};
+		run.Tick += delegate { RunTick(); };
 		Controls.AddRange(new Control[] { host, speed, start, stop, paper });
 	}
 
@@ -30,7 +46,65 @@ class UfForm : Form {
 		int words = text.Split((char[])null, StringSplitOptions.RemoveEmptyEntries).Length;
 		paper.WordInfo = words > 0 ? words + " ord" : "";
 		paper.Content = text;
+		paper.Mode = PaperView.PaperMode.Idle;
+		paper.Typed = 0;
 		start.Enabled = text.Trim().Length > 0;
+	}
+
+	void SetSpeed(int wordsPerMinute) {
+		speed.Value = wordsPerMinute + " ord/min";
+		// Five characters a word: 60 ord/min is 300 characters a minute, 200 ms each.
+		interval = 60000 / (wordsPerMinute * 5);
+	}
+
+	/// <summary>Keeps the paper's text and counts down 3, 2, 1 a second apart before typing it.</summary>
+	void StartRun() {
+		runText = paper.Content;
+		paper.Mode = PaperView.PaperMode.Idle;
+		paper.Typed = 0;
+		paper.Countdown = 3;
+		SetRunning(true);
+		run.Interval = 1000;
+		run.Start();
+	}
+
+	void RunTick() {
+		if (paper.Countdown > 0) {
+			paper.Countdown--;
+			if (paper.Countdown > 0) return;
+			paper.Mode = PaperView.PaperMode.Live;
+			run.Interval = interval;
+			return;
+		}
+		try {
+			SendKeys.SendWait(Keystroke(runText[paper.Typed]));
+		} catch (ArgumentException) {
+			// Mono's SendKeys refuses the braced ( ) [ ] { } that Windows takes; under Mono the
+			// keys reach no other program anyway, so the run goes on.
+		}
+		paper.Typed++;
+		if (paper.Typed >= runText.Length) {
+			SetRunning(false);
+			paper.Mode = PaperView.PaperMode.Done;
+		}
+	}
+
+	/// <summary>While a run is on, only Stoppa answers; all of it returns when the run ends.</summary>
+	void SetRunning(bool on) {
+		if (!on) run.Stop();
+		start.Enabled = !on && paper.Content.Trim().Length > 0;
+		stop.Enabled = on;
+		host.Box.ReadOnly = on;
+		speed.Locked = on;
+		paper.PickerEnabled = !on;
+		paper.Invalidate();
+	}
+
+	/// <summary>One character in SendKeys' form: its codes go in braces, a line break is ENTER.</summary>
+	internal static string Keystroke(char c) {
+		if (c == '\n') return "{ENTER}";
+		if (c == '\t') return "{TAB}";
+		return "+^%~(){}[]".IndexOf(c) >= 0 ? "{" + c + "}" : c.ToString();
 	}
 
 	/// <summary>
