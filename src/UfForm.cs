@@ -1,6 +1,9 @@
 namespace TypeFlow {
 using System;
+using System.ComponentModel;
+using System.Diagnostics;
 using System.Drawing;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 /// <summary>TypeFlow's main window: the text, the speed card, Starta and Stoppa, and the paper.</summary>
@@ -11,9 +14,13 @@ class UfForm : Form {
 	readonly FlowButton stop = new FlowButton { Text = "Stoppa", Enabled = false };
 	readonly PaperView paper = new PaperView { DocName = "Utkast" };
 	readonly ContextMenuStrip speedMenu = new ContextMenuStrip();
+	readonly ContextMenuStrip pickerMenu = new ContextMenuStrip();
 	readonly Timer run = new Timer();
+	readonly Timer preview = new Timer { Interval = 100 };
 	string runText = "";
 	int interval = 200;
+	// The picked window and its DWM thumbnail; both stay zero where no window is picked.
+	IntPtr target, thumb;
 
 	public UfForm() {
 		Text = "TypeFlow";
@@ -38,6 +45,9 @@ class UfForm : Form {
 			paper.Mode = PaperView.PaperMode.Idle;
 		};
 		run.Tick += delegate { RunTick(); };
+		paper.PickerClick += delegate { OpenPicker(); };
+		paper.FocusClick += delegate { paper.FocusZoom = !paper.FocusZoom; paper.Invalidate(); };
+		preview.Tick += delegate { UpdateThumb(); };
 		Controls.AddRange(new Control[] { host, speed, start, stop, paper });
 	}
 
@@ -72,6 +82,10 @@ class UfForm : Form {
 		if (paper.Countdown > 0) {
 			paper.Countdown--;
 			if (paper.Countdown > 0) return;
+			if (target != IntPtr.Zero) {
+				if (Native.IsIconic(target)) Native.ShowWindow(target, Native.SW_RESTORE);
+				Native.SetForegroundWindow(target);
+			}
 			paper.Mode = PaperView.PaperMode.Live;
 			run.Interval = interval;
 			return;
@@ -98,6 +112,92 @@ class UfForm : Form {
 		speed.Locked = on;
 		paper.PickerEnabled = !on;
 		paper.Invalidate();
+	}
+
+	/// <summary>Offers "Inget fönster" and the main window of every other program that shows one.</summary>
+	void OpenPicker() {
+		pickerMenu.Items.Clear();
+		pickerMenu.Items.Add("Inget fönster", null, delegate { SetTarget(IntPtr.Zero, "", null); });
+		int self = Process.GetCurrentProcess().Id;
+		foreach (Process p in Process.GetProcesses()) {
+			if (p.Id == self || p.MainWindowHandle == IntPtr.Zero || p.MainWindowTitle.Length == 0) continue;
+			IntPtr h = p.MainWindowHandle;
+			string title = p.MainWindowTitle;
+			Bitmap icon = IconOf(p);
+			pickerMenu.Items.Add(title, icon, delegate { SetTarget(h, title, icon); });
+		}
+		pickerMenu.Show(paper.PointToScreen(paper.PickerAnchor));
+	}
+
+	static Bitmap IconOf(Process p) {
+		try {
+			using (Icon icon = Icon.ExtractAssociatedIcon(p.MainModule.FileName)) return icon.ToBitmap();
+		} catch (Win32Exception) {
+			// Windows refuses access to the modules of some processes.
+			return null;
+		}
+	}
+
+	void SetTarget(IntPtr h, string title, Bitmap icon) {
+		DropThumb();
+		target = h;
+		paper.HasTarget = h != IntPtr.Zero;
+		paper.TargetTitle = title;
+		paper.TargetIcon = icon;
+		paper.TargetMinimized = paper.HasTarget && Native.IsIconic(h);
+		if (paper.HasTarget) preview.Start(); else preview.Stop();
+		paper.Invalidate();
+	}
+
+	/// <summary>
+	/// Keeps the picked window's thumbnail on the paper's ThumbArea at the source's aspect ratio,
+	/// hidden while the countdown's ring shows; with FocusZoom the source is its focused control.
+	/// </summary>
+	void UpdateThumb() {
+		bool minimized = Native.IsIconic(target);
+		if (minimized != paper.TargetMinimized) { paper.TargetMinimized = minimized; paper.Invalidate(); }
+		if (minimized) { DropThumb(); return; }
+		if (thumb == IntPtr.Zero && Native.DwmRegisterThumbnail(Handle, target, out thumb) != 0) return;
+		Native.ThumbProps props = new Native.ThumbProps { Flags = Native.TNP_RECTDESTINATION | Native.TNP_VISIBLE | Native.TNP_OPACITY, Opacity = 255 };
+		Size size;
+		Native.DwmQueryThumbnailSourceSize(thumb, out size);
+		Rectangle source = new Rectangle(Point.Empty, size);
+		if (paper.FocusZoom) {
+			Rectangle focus = FocusedControl();
+			if (!focus.IsEmpty) { source = focus; props.Source = Native.Rect.Of(focus); props.Flags |= Native.TNP_RECTSOURCE; }
+		}
+		Rectangle area = RectangleToClient(paper.RectangleToScreen(paper.ThumbArea));
+		props.Visible = paper.Countdown <= 0 && !paper.ThumbArea.IsEmpty && source.Width > 0 && source.Height > 0;
+		if (props.Visible) {
+			float scale = Math.Min((float)area.Width / source.Width, (float)area.Height / source.Height);
+			int w = (int)(source.Width * scale), h = (int)(source.Height * scale);
+			props.Destination = Native.Rect.Of(new Rectangle(area.X + (area.Width - w) / 2, area.Y + (area.Height - h) / 2, w, h));
+		}
+		Native.DwmUpdateThumbnailProperties(thumb, ref props);
+	}
+
+	/// <summary>The picked window's focused control relative to the window; empty when that is the window itself.</summary>
+	Rectangle FocusedControl() {
+		Native.GuiThreadInfo info = new Native.GuiThreadInfo();
+		info.Size = Marshal.SizeOf(info);
+		if (!Native.GetGUIThreadInfo(Native.GetWindowThreadProcessId(target, IntPtr.Zero), ref info)) return Rectangle.Empty;
+		if (info.Focus == IntPtr.Zero || info.Focus == target) return Rectangle.Empty;
+		Native.Rect w, f;
+		Native.GetWindowRect(target, out w);
+		Native.GetWindowRect(info.Focus, out f);
+		return Rectangle.FromLTRB(f.Left - w.Left, f.Top - w.Top, f.Right - w.Left, f.Bottom - w.Top);
+	}
+
+	void DropThumb() {
+		if (thumb == IntPtr.Zero) return;
+		Native.DwmUnregisterThumbnail(thumb);
+		thumb = IntPtr.Zero;
+	}
+
+	protected override void OnFormClosed(FormClosedEventArgs e) {
+		preview.Stop();
+		DropThumb();
+		base.OnFormClosed(e);
 	}
 
 	/// <summary>One character in SendKeys' form: its codes go in braces, a line break is ENTER.</summary>
@@ -129,5 +229,42 @@ class UfForm : Form {
 		stop.Bounds = Rectangle.Inflate(new Rectangle(buttons.X + startW + gap, buttons.Y, colW - startW - gap, btnH), button, button);
 		paper.Bounds = Rectangle.Inflate(Rectangle.FromLTRB(text.Right + gap * 2, pad, ClientSize.Width - pad, bottom), shadow, shadow);
 	}
+}
+/// <summary>The Windows calls behind the picked window; reached only once a window is picked.</summary>
+static class Native {
+	public const int SW_RESTORE = 9;
+	public const int TNP_RECTDESTINATION = 0x1, TNP_RECTSOURCE = 0x2, TNP_OPACITY = 0x4, TNP_VISIBLE = 0x8;
+
+	[StructLayout(LayoutKind.Sequential)]
+	public struct Rect {
+		public int Left, Top, Right, Bottom;
+		public static Rect Of(Rectangle r) { return new Rect { Left = r.Left, Top = r.Top, Right = r.Right, Bottom = r.Bottom }; }
+	}
+
+	[StructLayout(LayoutKind.Sequential)]
+	public struct ThumbProps {
+		public int Flags;
+		public Rect Destination, Source;
+		public byte Opacity;
+		public bool Visible, SourceClientAreaOnly;
+	}
+
+	[StructLayout(LayoutKind.Sequential)]
+	public struct GuiThreadInfo {
+		public int Size, Flags;
+		public IntPtr Active, Focus, Capture, MenuOwner, MoveSize, Caret;
+		public Rect CaretRect;
+	}
+
+	[DllImport("user32.dll")] public static extern bool IsIconic(IntPtr hWnd);
+	[DllImport("user32.dll")] public static extern bool ShowWindow(IntPtr hWnd, int cmd);
+	[DllImport("user32.dll")] public static extern bool SetForegroundWindow(IntPtr hWnd);
+	[DllImport("user32.dll")] public static extern int GetWindowThreadProcessId(IntPtr hWnd, IntPtr processId);
+	[DllImport("user32.dll")] public static extern bool GetGUIThreadInfo(int threadId, ref GuiThreadInfo info);
+	[DllImport("user32.dll")] public static extern bool GetWindowRect(IntPtr hWnd, out Rect rect);
+	[DllImport("dwmapi.dll")] public static extern int DwmRegisterThumbnail(IntPtr destination, IntPtr source, out IntPtr thumb);
+	[DllImport("dwmapi.dll")] public static extern int DwmUnregisterThumbnail(IntPtr thumb);
+	[DllImport("dwmapi.dll")] public static extern int DwmQueryThumbnailSourceSize(IntPtr thumb, out Size size);
+	[DllImport("dwmapi.dll")] public static extern int DwmUpdateThumbnailProperties(IntPtr thumb, ref ThumbProps props);
 }
 }
