@@ -58,8 +58,11 @@ class UfForm : Form {
 		paper.Content = text;
 		paper.Mode = PaperView.PaperMode.Idle;
 		paper.Typed = 0;
-		start.Enabled = text.Trim().Length > 0;
+		start.Enabled = HasText;
 	}
+
+	// Starta needs more than white space to type.
+	bool HasText { get { return paper.Content.Trim().Length > 0; } }
 
 	void SetSpeed(int wordsPerMinute) {
 		speed.Value = wordsPerMinute + " ord/min";
@@ -106,7 +109,7 @@ class UfForm : Form {
 	/// <summary>While a run is on, only Stoppa answers; all of it returns when the run ends.</summary>
 	void SetRunning(bool on) {
 		if (!on) run.Stop();
-		start.Enabled = !on && paper.Content.Trim().Length > 0;
+		start.Enabled = !on && HasText;
 		stop.Enabled = on;
 		host.Box.ReadOnly = on;
 		speed.Locked = on;
