@@ -18,7 +18,7 @@ class UfForm : Form {
 	readonly Timer run = new Timer();
 	readonly Timer preview = new Timer { Interval = 100 };
 	string runText = "";
-	int interval = 200;
+	int interval;
 	// The picked window and its DWM thumbnail; both stay zero where no window is picked.
 	IntPtr target, thumb;
 
@@ -31,7 +31,7 @@ class UfForm : Form {
 		MinimumSize = new Size(Ui.D(760f), Ui.D(520f));
 		host.Box.Cue = "Skriv eller klistra in texten som ska skrivas…";
 		host.Box.TextChanged += delegate { TextChangedInBox(); };
-		speed.Value = "60 ord/min";
+		SetSpeed(60);
 		foreach (int wpm in new int[] { 30, 60, 120 }) {
 			int w = wpm;
 			speedMenu.Items.Add(w + " ord/min", null, delegate { SetSpeed(w); });
