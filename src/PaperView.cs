@@ -214,6 +214,7 @@ namespace TypeFlow
                     }
                 }
                 g.Clip = old;
+                old.Dispose();
             }
             Ui.StrokeRound(g, Color.FromArgb(30, 255, 255, 255), shell, rad, 1f);
         }
@@ -461,7 +462,7 @@ namespace TypeFlow
                 string info = typed + " / " + text.Length + " tecken";
                 Ui.Text(g, info, Ui.Small, Pal.PaperMut, back, HorizontalAlignment.Right);
                 Ui.Text(g, WordInfo.Length > 0 ? docName + "  ·  " + WordInfo : docName, Ui.Small, Pal.PaperMut, back, HorizontalAlignment.Center);
-                PaintPicker(g, bar, true);
+                PaintPicker(g, bar, false);
                 // The focus pill isn't drawn here. Clearing its rectangle keeps a stale hit area
                 // from the live view from being used.
                 focusRect = RectangleF.Empty;
@@ -540,6 +541,7 @@ namespace TypeFlow
                     Ui.FillRound(g, caretColor, rect, Ui.F(1));
                 }
                 g.Clip = old;
+                old.Dispose();
             }
 
             Ui.StrokeRound(g, Color.FromArgb(26, 255, 255, 255), shell, rad, 1f);

@@ -75,6 +75,7 @@ class FlowButton : Ctl {
 					g.FillRectangle(s, band);
 				}
 				g.Clip = saved;
+				saved.Dispose();
 			}
 			Ui.StrokeRound(g, Pal.A(Color.White, (int)(26 * enabledT + 8)), r, radius, 1f);
 			using (Pen pp = new Pen(Pal.A(Color.White, (int)(48 * enabledT)), 1f))
