@@ -49,8 +49,7 @@ class FlowButton : Ctl {
 			Ui.Glow(g, gr, radius, Pal.Blue2, (int)(95 * glow), Ui.F(9f), 8);
 			Color top = Pal.Mix(Color.FromArgb(93, 131, 255), Color.FromArgb(108, 144, 255), hover);
 			Color bottom = Pal.Mix(Color.FromArgb(53, 99, 246), Color.FromArgb(64, 110, 250), hover);
-			Color disable0 = Color.FromArgb(37, 52, 104);
-			top = Pal.Mix(disable0, top, enabledT);
+			top = Pal.Mix(Color.FromArgb(37, 52, 104), top, enabledT);
 			bottom = Pal.Mix(Color.FromArgb(30, 44, 92), bottom, enabledT);
 			using (GraphicsPath p = Ui.Round(r, radius))
 			using (LinearGradientBrush b = new LinearGradientBrush(new RectangleF(r.X, r.Y - 1f, r.Width, r.Height + 2f), top, bottom, 90f))
@@ -236,7 +235,7 @@ class TextHost : Ctl {
 			// Floors at 1 to avoid division by zero; p is then clamped so the thumb never passes
 			// the track end.
 			float maxFirst = Math.Max(1f, lastCount - visibleRows);
-			float p = (float)lastFirst / maxFirst;
+			float p = lastFirst / maxFirst;
 			RectangleF thumb = new RectangleF(r.Right - Ui.F(8f), trackY + (trackH - thumbH) * Math.Min(1f, p), Ui.F(3f), thumbH);
 			Ui.FillRound(g, Pal.Mix(Color.FromArgb(48, 56, 78), Color.FromArgb(78, 90, 120), hover), thumb, Ui.F(1.5f));
 		}
