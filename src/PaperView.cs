@@ -177,19 +177,19 @@ namespace TypeFlow
                 // pickerRect.
                 PaintFocusPill(g, bar);
                 var bounds = Rectangle.Round(bar);
-                var back2 = new Rectangle(bounds.X + Ui.D(16), bounds.Y, bounds.Width - Ui.D(32), bounds.Height);
+                var inner = new Rectangle(bounds.X + Ui.D(16), bounds.Y, bounds.Width - Ui.D(32), bounds.Height);
                 string info = typed + " / " + text.Length + " tecken";
                 var isz = Ui.Measure(g, info, Ui.Small);
-                Ui.Text(g, info, Ui.Small, Pal.Mut, back2, HorizontalAlignment.Right);
+                Ui.Text(g, info, Ui.Small, Pal.Mut, inner, HorizontalAlignment.Right);
 
                 // Pulse phase from 0 to 1 with a 1.4 s period, driving the glow of the LIVE dot.
                 float ph = 0.5f + 0.5f * (float)Math.Sin(Anim.Time * Math.PI * 2 / 1.4);
                 Color dot = mode == PaperMode.Live ? Pal.Green : (mode == PaperMode.Done ? Pal.CaretDone : Color.FromArgb(70, 80, 106));
-                var d = new RectangleF(back2.Right - isz.Width - Ui.F(16), back2.Y + back2.Height / 2f - Ui.F(3.5f), Ui.F(7), Ui.F(7));
+                var d = new RectangleF(inner.Right - isz.Width - Ui.F(16), inner.Y + inner.Height / 2f - Ui.F(3.5f), Ui.F(7), Ui.F(7));
                 if (mode == PaperMode.Live) Ui.Glow(g, d, Ui.F(3.5f), dot, (int)(90 + 90 * ph), Ui.F(5), 5);
                 using (var b = new SolidBrush(dot)) g.FillEllipse(b, d);
                 int lsw = Ui.Measure(g, "LIVE", Ui.Kbd).Width;
-                Ui.Text(g, "LIVE", Ui.Kbd, mode == PaperMode.Live ? Pal.Green : Pal.Faint, (int)(d.X - Ui.F(7) - lsw), back2.Y + (back2.Height - Ui.Kbd.Height) / 2);
+                Ui.Text(g, "LIVE", Ui.Kbd, mode == PaperMode.Live ? Pal.Green : Pal.Faint, (int)(d.X - Ui.F(7) - lsw), inner.Y + (inner.Height - Ui.Kbd.Height) / 2);
 
                 var bodyLive = new RectangleF(shell.X, bar.Bottom, shell.Width, shell.Bottom - bar.Bottom);
                 int pad = Ui.D(14);
@@ -304,20 +304,20 @@ namespace TypeFlow
         /// </summary>
         protected override bool Animate()
         {
-            bool a = Anim.Approach(ref liveT, mode == PaperMode.Live ? 1 : 0, 8);
-            bool c = Anim.Approach(ref doneT, mode == PaperMode.Done ? 1 : 0, 8);
-            bool f = Anim.Approach(ref scroll, scrollTarget, 10);
-            f |= Anim.Approach(ref pickerT, pickerOver ? 1 : 0, 14);
-            f |= Anim.Approach(ref focusHoverT, focusOver ? 1 : 0, 14);
-            f |= Anim.Approach(ref focusOnT, FocusZoom ? 1 : 0, 14);
-            f |= Anim.Approach(ref countdownT, countdown > 0 ? 1 : 0, 10);
+            bool live = Anim.Approach(ref liveT, mode == PaperMode.Live ? 1 : 0, 8);
+            bool done = Anim.Approach(ref doneT, mode == PaperMode.Done ? 1 : 0, 8);
+            bool others = Anim.Approach(ref scroll, scrollTarget, 10);
+            others |= Anim.Approach(ref pickerT, pickerOver ? 1 : 0, 14);
+            others |= Anim.Approach(ref focusHoverT, focusOver ? 1 : 0, 14);
+            others |= Anim.Approach(ref focusOnT, FocusZoom ? 1 : 0, 14);
+            others |= Anim.Approach(ref countdownT, countdown > 0 ? 1 : 0, 10);
             // The countdown arc shrinks continuously, so frames must keep coming even after
             // countdownT has settled at 1.
-            f |= countdown > 0;
+            others |= countdown > 0;
             bool vis = CaretVisible;
-            bool b = vis != lastBlink;
+            bool blinkEdge = vis != lastBlink;
             lastBlink = vis;
-            return a || c || f || b || mode == PaperMode.Live;
+            return live || done || others || blinkEdge || mode == PaperMode.Live;
         }
 
         /// <summary>
@@ -381,9 +381,9 @@ namespace TypeFlow
                     int j = ws; float acc = 0;
                     while (j < we)
                     {
-                        float c2 = WordWidth(g, text.Substring(j, 1));
-                        if (acc > 0 && acc + c2 > maxW) { lines.Add(new Line(start, j)); start = j; acc = 0; }
-                        acc += c2; j++;
+                        float cw = WordWidth(g, text.Substring(j, 1));
+                        if (acc > 0 && acc + cw > maxW) { lines.Add(new Line(start, j)); start = j; acc = 0; }
+                        acc += cw; j++;
                     }
                     x = acc + (i - we) * spaceW;
                 }
@@ -457,11 +457,11 @@ namespace TypeFlow
                 var bar = new RectangleF(shell.X, shell.Y, shell.Width, TopBarH);
                 using (var top = new SolidBrush(Pal.PaperTop)) g.FillRectangle(top, bar);
                 using (var sep = new Pen(Pal.PaperLine, 1f)) g.DrawLine(sep, bar.X, bar.Bottom - 0.5f, bar.Right, bar.Bottom - 0.5f);
-                var bRect = Rectangle.Round(bar);
-                var back = new Rectangle(bRect.X + Ui.D(16), bRect.Y, bRect.Width - Ui.D(32), bRect.Height);
+                var bounds = Rectangle.Round(bar);
+                var inner = new Rectangle(bounds.X + Ui.D(16), bounds.Y, bounds.Width - Ui.D(32), bounds.Height);
                 string info = typed + " / " + text.Length + " tecken";
-                Ui.Text(g, info, Ui.Small, Pal.PaperMut, back, HorizontalAlignment.Right);
-                Ui.Text(g, WordInfo.Length > 0 ? docName + "  ·  " + WordInfo : docName, Ui.Small, Pal.PaperMut, back, HorizontalAlignment.Center);
+                Ui.Text(g, info, Ui.Small, Pal.PaperMut, inner, HorizontalAlignment.Right);
+                Ui.Text(g, WordInfo.Length > 0 ? docName + "  ·  " + WordInfo : docName, Ui.Small, Pal.PaperMut, inner, HorizontalAlignment.Center);
                 PaintPicker(g, bar, false);
                 // The focus pill isn't drawn here. Clearing its rectangle keeps a stale hit area
                 // from the live view from being used.
@@ -488,7 +488,7 @@ namespace TypeFlow
 
                 float x0 = body.X + PadX;
                 float baseY = body.Y + PadY - scroll;
-                int c = Ui.Paper.Height;
+                int textH = Ui.Paper.Height;
                 // Drawing starts one line above the first visible line so a partly scrolled-off
                 // line is still drawn.
                 int first = Math.Max(0, (int)((scroll - PadY) / lh) - 1);
@@ -497,7 +497,7 @@ namespace TypeFlow
                     float y = baseY + i * lh;
                     if (y > body.Bottom) break;
                     var ln = lines[i];
-                    int ay = (int)(y + (lh - c) / 2);
+                    int ay = (int)(y + (lh - textH) / 2);
                     // Empty lines, such as blank lines between paragraphs, have nothing to draw.
                     if (ln.End <= ln.Start) continue;
                     // Fully typed lines use ink and untouched lines use ghost. A line the caret is
@@ -526,10 +526,10 @@ namespace TypeFlow
                 }
                 PaintCountdown(g, body);
 
-                var L = lines[cl];
+                var caretLine = lines[cl];
                 // The caret x is capped at the line end. Typed can sit past a line's End, at the
                 // skipped '\n', while LineOf still returns that line.
-                float xc = x0 + PrefixWidth(g, L.Start, Math.Min(typed, L.End));
+                float xc = x0 + PrefixWidth(g, caretLine.Start, Math.Min(typed, caretLine.End));
                 float ch = Ui.Paper.Size * 1.15f;
                 float cy = baseY + cl * lh + (lh - ch) / 2;
                 float alpha = CaretVisible ? 1f : 0f;
